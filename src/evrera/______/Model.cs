@@ -1,0 +1,4 @@
+namespace PridaNo
+{
+    public enum Kind { Registry, Folder, Task, Extension }
+}
