@@ -84,6 +84,28 @@ namespace PridaNo
         }
     }
 
+    // ---------- 权限 ----------
+    public static class Security
+    {
+        public static bool IsAdmin()
+        {
+            var p = new System.Security.Principal.WindowsPrincipal(System.Security.Principal.WindowsIdentity.GetCurrent());
+            return p.IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator);
+        }
+        public static void RestartAsAdmin()
+        {
+            try
+            {
+                var psi = new ProcessStartInfo(Application.ExecutablePath);
+                psi.UseShellExecute = true;
+                psi.Verb = "runas";
+                Process.Start(psi);
+                Application.Exit();
+            }
+            catch (Exception e) { Log.W("restart as admin failed: " + e.Message); }
+        }
+    }
+
     // ---------- 备份存储 ----------
     public static class Store
     {
@@ -324,7 +346,7 @@ namespace PridaNo
                         cmd = (c == null ? "" : c.Value) + (a == null ? "" : " " + a.Value);
                     }
                     bool enabled = true;
-                    var en = doc.Descendants(ns + "Enabled").FirstOrDefault();
+                    var en = doc.Descendants(ns + "Enabled").FirstOrDefault(x => x.Parent.Name == ns + "Settings");
                     if (en != null && en.Value.Trim().Equals("false", StringComparison.OrdinalIgnoreCase)) enabled = false;
 
                     var it = new Item { Kind = Kind.Task, Name = rel, TaskPath = tpath, Command = cmd.Trim(),

@@ -181,6 +181,7 @@ namespace PridaNo
             {
                 bool e = _lists[i].Items.Count == 0;
                 _empty[i].Visible = e;
+                _lists[i].Visible = !e;
                 if (e) _empty[i].Text = empties[i];
             }
             Log.W("fill: reg=" + _lists[0].Items.Count + " folder=" + _lists[1].Items.Count + " task=" + _lists[2].Items.Count + " ext=" + _lists[3].Items.Count);

@@ -1,4 +1,0 @@
-namespace PridaNo
-{
-    public enum Kind { Registry, Folder, Task, Extension }
-}
