@@ -172,6 +172,11 @@ namespace PridaNo.Tests
             File.WriteAllText(file, "y");
             Assert.False(Actions.Restore(store[0], store, out err));
             Assert.Equal("原位置已有同名文件", err);
+
+            File.WriteAllText(Path.Combine(Store.Root, "backup.json"), "[{\"Kind\":");
+            Assert.Empty(Store.Load());
+            Store.Save(store);
+            Assert.Equal("[{\"Kind\":", File.ReadAllText(Directory.GetFiles(Store.Root, "backup.json.*.bad").Single()));
         }
 
         [Fact]

@@ -129,7 +129,14 @@ namespace PridaNo
                 var list = ser.Deserialize<List<Record>>(File.ReadAllText(FilePath, Encoding.UTF8));
                 return list ?? new List<Record>();
             }
-            catch { return new List<Record>(); }
+            catch (Exception e)
+            {
+                // 读不了的记录留一份，免得下次保存把它覆盖掉
+                string bad = FilePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bad";
+                try { File.Copy(FilePath, bad); } catch { }
+                Log.W("load backup failed, kept as " + bad + ": " + e.Message);
+                return new List<Record>();
+            }
         }
         public static void Save(List<Record> list)
         {
@@ -326,7 +333,13 @@ namespace PridaNo
             string root = Path.Combine(Environment.SystemDirectory, "Tasks");
             if (!Directory.Exists(root)) return list;
             var files = new List<string>();
-            try { files.AddRange(Directory.GetFiles(root, "*", SearchOption.AllDirectories)); } catch { }
+            var dirs = new Queue<string>();
+            dirs.Enqueue(root);
+            while (dirs.Count > 0)
+            {
+                string d = dirs.Dequeue();
+                try { files.AddRange(Directory.GetFiles(d)); foreach (string sub in Directory.GetDirectories(d)) dirs.Enqueue(sub); } catch { }
+            }
             foreach (string f in files)
             {
                 try
@@ -379,7 +392,9 @@ namespace PridaNo
                     string extRoot = Path.Combine(prof, "Extensions");
                     if (!Directory.Exists(extRoot)) continue;
                     string profName = Path.GetFileName(prof);
-                    foreach (string extDir in Directory.GetDirectories(extRoot))
+                    string[] extDirs;
+                    try { extDirs = Directory.GetDirectories(extRoot); } catch { continue; }
+                    foreach (string extDir in extDirs)
                     {
                         try
                         {
