@@ -73,9 +73,9 @@ namespace PridaNo
                 ListView l = MakeList();
                 l.Tag = i;
                 tp.Controls.Add(l);
-                Label lv = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.White, ForeColor = ColorTranslator.FromHtml("#98A6BA"), Font = new Font("Microsoft YaHei UI", 10f), Visible = false };
-                tp.Controls.Add(lv);
-                _empty[i] = lv;
+                Label empty = new Label { Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.White, ForeColor = ColorTranslator.FromHtml("#98A6BA"), Font = new Font("Microsoft YaHei UI", 10f), Visible = false };
+                tp.Controls.Add(empty);
+                _empty[i] = empty;
                 _lists[i] = l;
                 _tabs.TabPages.Add(tp);
             }
@@ -184,7 +184,7 @@ namespace PridaNo
                 _lists[i].Visible = !e;
                 if (e) _empty[i].Text = empties[i];
             }
-            Log.W("fill: reg=" + _lists[0].Items.Count + " folder=" + _lists[1].Items.Count + " task=" + _lists[2].Items.Count + " ext=" + _lists[3].Items.Count);
+            Log.Write("fill: reg=" + _lists[0].Items.Count + " folder=" + _lists[1].Items.Count + " task=" + _lists[2].Items.Count + " ext=" + _lists[3].Items.Count);
         }
 
         void _tabs_SelectedIndexChanged(object sender, EventArgs e)

@@ -80,7 +80,7 @@ namespace PridaNo
                 try { using (RegistryKey k = Registry.CurrentUser.OpenSubKey(runKey, true)) if (k != null) k.DeleteValue(name, false); } catch { }
             }
             try { File.WriteAllText(Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "selftest.txt"), report.ToString(), Encoding.UTF8); } catch { }
-            Log.W("selftest: " + report.ToString().Replace("\r", "").Replace("\n", " | "));
+            Log.Write("selftest: " + report.ToString().Replace("\r", "").Replace("\n", " | "));
             return exit;
         }
     }

@@ -60,7 +60,7 @@ namespace PridaNo
     // ---------- 日志 ----------
     public static class Log
     {
-        private static readonly object _l = new object();
+        private static readonly object _lock = new object();
         public static string Dir
         {
             get
@@ -70,11 +70,11 @@ namespace PridaNo
                 return d;
             }
         }
-        public static void W(string m)
+        public static void Write(string m)
         {
             try
             {
-                lock (_l)
+                lock (_lock)
                 {
                     File.AppendAllText(Path.Combine(Dir, "startup-" + DateTime.Now.ToString("yyyyMMdd") + ".log"),
                         DateTime.Now.ToString("HH:mm:ss") + "  " + m + Environment.NewLine, Encoding.UTF8);
@@ -102,7 +102,7 @@ namespace PridaNo
                 Process.Start(psi);
                 Application.Exit();
             }
-            catch (Exception e) { Log.W("restart as admin failed: " + e.Message); }
+            catch (Exception e) { Log.Write("restart as admin failed: " + e.Message); }
         }
     }
 
@@ -134,7 +134,7 @@ namespace PridaNo
                 // 读不了的记录留一份，免得下次保存把它覆盖掉
                 string bad = FilePath + "." + DateTime.Now.ToString("yyyyMMddHHmmss") + ".bad";
                 try { File.Copy(FilePath, bad); } catch { }
-                Log.W("load backup failed, kept as " + bad + ": " + e.Message);
+                Log.Write("load backup failed, kept as " + bad + ": " + e.Message);
                 return new List<Record>();
             }
         }
@@ -145,7 +145,7 @@ namespace PridaNo
                 var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
                 File.WriteAllText(FilePath, ser.Serialize(list), Encoding.UTF8);
             }
-            catch (Exception e) { Log.W("save backup failed: " + e.Message); }
+            catch (Exception e) { Log.Write("save backup failed: " + e.Message); }
         }
         public static string BackupDir
         {
@@ -281,7 +281,7 @@ namespace PridaNo
                         }
                     }
                 }
-                catch (Exception e) { Log.W("reg scan " + ks[0] + " " + ks[1] + ": " + e.Message); }
+                catch (Exception e) { Log.Write("reg scan " + ks[0] + " " + ks[1] + ": " + e.Message); }
             }
             return list;
         }
@@ -429,7 +429,7 @@ namespace PridaNo
                     }
                 }
             }
-            catch (Exception e) { Log.W("ext scan " + browser + ": " + e.Message); }
+            catch (Exception e) { Log.Write("ext scan " + browser + ": " + e.Message); }
         }
 
         private static string PrefPath(string profileDir)
@@ -563,13 +563,13 @@ namespace PridaNo
                     }
                 }
                 it.Enabled = false;
-                Log.W("disable " + it.Kind + " " + it.Name);
+                Log.Write("disable " + it.Kind + " " + it.Name);
                 return true;
             }
             catch (Exception e)
             {
                 error = e.Message;
-                Log.W("disable failed " + it.Name + ": " + e.Message);
+                Log.Write("disable failed " + it.Name + ": " + e.Message);
                 return false;
             }
         }
@@ -616,7 +616,7 @@ namespace PridaNo
                 }
                 store.Remove(r);
                 Store.Save(store);
-                Log.W("restore " + r.Kind + " " + r.Name);
+                Log.Write("restore " + r.Kind + " " + r.Name);
                 return true;
             }
             catch (Exception e) { error = e.Message; return false; }
