@@ -327,7 +327,7 @@ namespace PridaNo
                 li.Tag = r;
                 _restoreList.Items.Add(li);
             }
-            if (_restoreList.Items.Count == 0) { ListViewItem e = new ListViewItem("（还没有禁用过任何项目）"); _restoreList.Items.Add(e); }
+            if (_restoreList.Items.Count == 0) _restoreList.Items.Add(new ListViewItem("（还没有禁用过任何项目）"));
         }
 
         void RestoreSelected()
@@ -343,8 +343,7 @@ namespace PridaNo
             string msg;
             foreach (Record r in sel)
             {
-                bool rr = Actions.Restore(r, _store, out msg);
-                if (rr) ok++; else { bad++; fail.AppendLine("· " + r.Name + "：" + msg); }
+                if (Actions.Restore(r, _store, out msg)) ok++; else { bad++; fail.AppendLine("· " + r.Name + "：" + msg); }
             }
             RenderRestore();
             StartScan();

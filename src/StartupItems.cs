@@ -417,7 +417,7 @@ namespace PridaNo
                                 if (mdict != null && mdict.TryGetValue("author", out o)) author = Convert.ToString(o);
                             }
                             catch { }
-                            name = ResolveName(name, versions[versions.Length - 1], mdict);
+                            name = ResolveName(name, verDir, mdict);
                             if (string.IsNullOrEmpty(name)) name = Path.GetFileName(extDir);
                             string id = Path.GetFileName(extDir);
                             var it = new Item { Kind = Kind.Extension, Name = name, ExtId = id, Browser = browser, Profile = profName,
@@ -484,20 +484,18 @@ namespace PridaNo
                 var d = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(pref, Encoding.UTF8));
                 object ext = null, settings = null, node = null;
                 if (d == null) return true;
-                if (d.TryGetValue("extensions", out ext) == false) return true;
-                {
-                    var ext2 = ext as Dictionary<string, object>;
-                    if (ext2 == null) return true;
-                    if (ext2.TryGetValue("settings", out settings) == false) return true;
-                    var s2 = settings as Dictionary<string, object>;
-                    if (s2 == null) return true;
-                    if (s2.TryGetValue(id, out node) == false) return true;
-                    var n2 = node as Dictionary<string, object>;
-                    if (n2 == null) return true;
-                    object state;
-                    int st;
-                    if (n2.TryGetValue("state", out state) && int.TryParse(Convert.ToString(state), out st)) return st == 1;
-                }
+                if (!d.TryGetValue("extensions", out ext)) return true;
+                var ext2 = ext as Dictionary<string, object>;
+                if (ext2 == null) return true;
+                if (!ext2.TryGetValue("settings", out settings)) return true;
+                var s2 = settings as Dictionary<string, object>;
+                if (s2 == null) return true;
+                if (!s2.TryGetValue(id, out node)) return true;
+                var n2 = node as Dictionary<string, object>;
+                if (n2 == null) return true;
+                object state;
+                int st;
+                if (n2.TryGetValue("state", out state) && int.TryParse(Convert.ToString(state), out st)) return st == 1;
                 return true;
             }
             catch { return true; }
